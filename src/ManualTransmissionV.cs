@@ -36,6 +36,7 @@ namespace ManualTransmissionV
         private Vehicle _lastVehicle = null;
         private Vehicle _currentVehicle = null;
         private bool _isMotorcycle = false;
+        private int _stockHighGear = 6; // Highest gear of the current vehicle before the gearbox is locked
 
         public ManualTransmissionV()
         {
@@ -220,6 +221,7 @@ namespace ManualTransmissionV
         private void OnVehicleChanged(Vehicle vehicle)
         {
             _isMotorcycle = vehicle.ClassType == VehicleClass.Motorcycles;
+            _stockHighGear = vehicle.HighGear;
             _currentGear = 0;
             _clutchEngagement = 1.0f;
         }
@@ -231,8 +233,8 @@ namespace ManualTransmissionV
                 // 1. Release the handbrake
                 Function.Call(Hash.SET_VEHICLE_HANDBRAKE, vehicle, false);
 
-                // Set highest gear back to default
-                vehicle.HighGear = 6;
+                // Set highest gear back to the vehicle's stock value
+                vehicle.HighGear = _stockHighGear;
 
                 // Restore full engine power
                 Function.Call(SetVehicleCheatPowerIncrease, vehicle, 1.0f);

@@ -1,6 +1,6 @@
 // Stand-in for GTA V and the ScriptHookVDotNet script host: creates the mod as the game does, and for
 // each command read from standard input raises the key press or sets the world, runs a frame, and prints
-// what the game would show. Commands: enter CLASS, exit, throttle X, brake X, speed X, tick N, or a key name.
+// what the game would show. Commands: enter CLASS [TOP GEAR], exit, throttle X, brake X, speed X, tick N, or a key name.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -33,7 +33,9 @@ static class Program
                 {
                     case "enter":
                         if (!Enum.TryParse(argument, true, out VehicleClass classType)) throw new FormatException("no vehicle class: " + argument);
-                        player.CurrentVehicle = vehicle = new Vehicle(classType);
+                        vehicle = new Vehicle(classType);
+                        if (words.Length > 2) vehicle.HighGear = int.Parse(words[2]); // the model's stock gear count
+                        player.CurrentVehicle = vehicle;
                         break;
                     case "exit": player.CurrentVehicle = null; break;
                     case "throttle": Game.ControlValues[71] = float.Parse(argument); break;

@@ -36,9 +36,9 @@ public class ManualTransmissionVTests
         return Enter(classType);
     }
 
-    Vehicle Enter(VehicleClass classType)
+    Vehicle Enter(VehicleClass classType, int stockHighGear = 6)
     {
-        var vehicle = new Vehicle(classType);
+        var vehicle = new Vehicle(classType) { HighGear = stockHighGear };
         Game.Player.Character.CurrentVehicle = vehicle;
         _mod.RaiseTick();
         return vehicle;
@@ -110,13 +110,13 @@ public class ManualTransmissionVTests
     public void ToggleHandsTheCarBackToTheAutomaticGearbox()
     {
         Start();
-        Vehicle car = Enter(VehicleClass.Sports);
+        Vehicle car = Enter(VehicleClass.Sports, 5);
         Press(Keys.F5);
         Press(Keys.XButton2, 2);
         Assert.Equal(2, car.HighGear);
         Press(Keys.F5);
         Assert.Equal(new[] { "Manual Transmission Enabled", "Manual Transmission Disabled" }, Notification.Tickers);
-        Assert.Equal(6, car.HighGear);
+        Assert.Equal(5, car.HighGear);
         Assert.Equal(1.0f, car.PowerScale);
         Assert.False(car.HandbrakeOn);
         Assert.Empty(TextElement.Drawn);
@@ -234,16 +234,18 @@ public class ManualTransmissionVTests
     [Fact]
     public void NewVehicleStartsInNeutralAndTheOneLeftIsReleased()
     {
-        Vehicle first = StartInManual(VehicleClass.Sports);
+        Start();
+        Press(Keys.F5);
+        Vehicle first = Enter(VehicleClass.Sports, 5);
         Press(Keys.XButton2, 3);
-        Vehicle second = Enter(VehicleClass.Sports);
-        Assert.Equal(6, first.HighGear);
+        Vehicle second = Enter(VehicleClass.Sports, 4);
+        Assert.Equal(5, first.HighGear);
         Assert.Equal(1.0f, first.PowerScale);
         Assert.Equal("MANUAL[ N ]", Hud());
         Press(Keys.XButton2, 2);
         Game.Player.Character.CurrentVehicle = null;
         Frames(1);
-        Assert.Equal(6, second.HighGear);
+        Assert.Equal(4, second.HighGear);
         Assert.Equal(1.0f, second.PowerScale);
         Assert.Empty(TextElement.Drawn);
     }
