@@ -278,16 +278,16 @@ namespace ManualTransmissionV
 
             // 2. LOCK THE GAME'S GEARBOX TO THE SELECTED GEAR
             // Neutral uses the game's 1st gear, reverse uses gear 0.
-            int actualMem = 1;
+            int gameGear;
             if (isNeutral)
-                actualMem = 1;
+                gameGear = 1;
             else if (isReverse)
-                actualMem = 0;
+                gameGear = 0;
             else
-                actualMem = _currentGear;
+                gameGear = _currentGear;
 
-            vehicle.HighGear = actualMem;
-            vehicle.CurrentGear = actualMem;
+            vehicle.HighGear = gameGear;
+            vehicle.CurrentGear = gameGear;
 
             // 3. READ PLAYER INPUTS
             float throttle = Function.Call<float>(Hash.GET_CONTROL_NORMAL, 0, 71);
