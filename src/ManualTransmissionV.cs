@@ -230,7 +230,7 @@ namespace ManualTransmissionV
         {
             if (vehicle != null && vehicle.Exists())
             {
-                // 1. Release the handbrake
+                // Release the handbrake
                 Function.Call(Hash.SET_VEHICLE_HANDBRAKE, vehicle, false);
 
                 // Set highest gear back to the vehicle's stock value
@@ -399,20 +399,20 @@ namespace ManualTransmissionV
             Color cyanColor = Color.FromArgb(255, 0, 191, 255); // Deep Sky Blue / Cyan
             Color whiteColor = Color.White;
 
-            // 1. Draw MANUAL bar (Cyan Blue)
+            // Draw MANUAL bar (Cyan Blue)
             TextElement manualText = new TextElement("MANUAL", new PointF(pixelX, pixelY), manualScale, cyanColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
             manualText.Draw();
 
-            // 1.5 Draw Opening Cyan Bracket "[ "
+            // Draw Opening Cyan Bracket "[ "
             TextElement bracketOpen = new TextElement("[ ", new PointF(gearX, gearY), gearScale, cyanColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
             bracketOpen.Draw();
 
-            // 2. Draw Gear Value (White) sandwiched in between
+            // Draw Gear Value (White) sandwiched in between
             float gearNumberOffset = 18.0f * (_hudScale / 0.45f);
             TextElement gearText = new TextElement(gearLabel, new PointF(gearX + gearNumberOffset, gearY), gearScale, whiteColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
             gearText.Draw();
 
-            // 3. Draw Closing Cyan Bracket " ]"
+            // Draw Closing Cyan Bracket " ]"
             float closingOffset = gearNumberOffset + (16.0f * (_hudScale / 0.45f));
             TextElement bracketClose = new TextElement(" ]", new PointF(gearX + closingOffset, gearY), gearScale, cyanColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
             bracketClose.Draw();
