@@ -397,7 +397,6 @@ namespace ManualTransmissionV
             float gearScale = _hudScale * 1.2f;
 
             Color cyanColor = Color.FromArgb(255, 0, 191, 255); // Deep Sky Blue / Cyan
-            Color whiteColor = Color.White;
 
             // Draw MANUAL bar (Cyan Blue)
             TextElement manualText = new TextElement("MANUAL", new PointF(pixelX, pixelY), manualScale, cyanColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
@@ -409,7 +408,7 @@ namespace ManualTransmissionV
 
             // Draw Gear Value (White) sandwiched in between
             float gearNumberOffset = 18.0f * (_hudScale / 0.45f);
-            TextElement gearText = new TextElement(gearLabel, new PointF(gearX + gearNumberOffset, gearY), gearScale, whiteColor, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
+            TextElement gearText = new TextElement(gearLabel, new PointF(gearX + gearNumberOffset, gearY), gearScale, Color.White, GTA.UI.Font.ChaletLondon, Alignment.Left, true, false);
             gearText.Draw();
 
             // Draw Closing Cyan Bracket " ]"
