@@ -207,8 +207,8 @@ namespace ManualTransmissionV
                 _lastVehicle = currentVeh;
             }
 
-            bool isCarLike = currentVeh.ClassType == VehicleClass.Motorcycles || IsCarLike(currentVeh);
-            if (!_manualModeEnabled || !isCarLike)
+            bool isCarOrMotorcycle = currentVeh.ClassType == VehicleClass.Motorcycles || IsCarLike(currentVeh);
+            if (!_manualModeEnabled || !isCarOrMotorcycle)
             {
                 DrawHud(false);
                 return;
