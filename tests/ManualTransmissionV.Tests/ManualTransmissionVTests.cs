@@ -29,11 +29,11 @@ public class ManualTransmissionVTests
         finally { Environment.CurrentDirectory = previous; }
     }
 
-    Vehicle StartInManual(VehicleClass classType, string ini = null)
+    Vehicle StartInManual(VehicleClass classType, string ini = null, int stockHighGear = 6)
     {
         Start(ini);
         Press(Keys.F5);
-        return Enter(classType);
+        return Enter(classType, stockHighGear);
     }
 
     Vehicle Enter(VehicleClass classType, int stockHighGear = 6)
@@ -234,9 +234,7 @@ public class ManualTransmissionVTests
     [Fact]
     public void NewVehicleStartsInNeutralAndTheOneLeftIsReleased()
     {
-        Start();
-        Press(Keys.F5);
-        Vehicle first = Enter(VehicleClass.Sports, 5);
+        Vehicle first = StartInManual(VehicleClass.Sports, stockHighGear: 5);
         Press(Keys.XButton2, 3);
         Vehicle second = Enter(VehicleClass.Sports, 4);
         Assert.Equal(5, first.HighGear);
